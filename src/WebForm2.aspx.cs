@@ -13,9 +13,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.IO;
-using umbraco.cms.helpers;
-using umbraco.cms.businesslogic.property;
-using umbraco.cms.businesslogic.member;
 using blong.WebControls;
 
 namespace umbracoStat
