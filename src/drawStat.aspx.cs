@@ -97,6 +97,7 @@ namespace umbracoStat {
 
 				// End of section
 				PlaceHolderStat.Controls.Add(new LiteralControl("</table>"));
+			}
 
 				// Rearranging output if print mode or not
 				if (helper.Request("print") != "") {
@@ -147,7 +148,6 @@ namespace umbracoStat {
 
 				jsStartDate.Text = startDateTime.ToString("yyyy") + "," + (startDateTime.Month-1).ToString() + "," + startDateTime.ToString("dd");
 				jsEndDate.Text = endDateTime.ToString("yyyy") + "," + (endDateTime.Month-1).ToString() + "," + endDateTime.ToString("dd");
-			}
 
 			// populate areas selector
 			areas.Items.Add(new ListItem("Choose sub reports...", "top"));
