@@ -186,7 +186,7 @@ class Tests {
 		});
 		Test("drawBar.aspx draws the chart", () => {
 			Bitmap chart = Image("/umbraco/plugins/stat/drawBar.aspx?items=Home:120|About:45|News:80|", "image/png");
-			Expect(Colours(chart) >= 3, "slices");
+			Expect(chart.Width == 400 && chart.Height == 230 && Colours(chart) >= 3, "size and slices");
 			Expect(Differ(chart, Image("/umbraco/plugins/stat/drawBar.aspx?items=Home:120|About:45|News:81|", "image/png")) > 0, "values written");
 		});
 
