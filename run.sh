@@ -19,10 +19,11 @@ serve() { # $1: site folder, $2: database port, $3: database file, $4: web port
 	# so the same XSP hosting serves the site through its FastCGI server behind nginx.
 	python3 stubs/tds.py "$2" "$3" &
 	PIDS="$!"
-	fastcgi-mono-server4 --applications="/:$PWD/$1" --socket="tcp:127.0.0.1:$(($4 + 1000))" &
+	local fcgi=$(($4 + 1000))
+	fastcgi-mono-server4 --applications="/:$PWD/$1" --socket="tcp:127.0.0.1:$fcgi" &
 	PIDS="$PIDS $!"
 	mkdir -p "$1.nginx"
-	sed -e "s|@SITE@|$PWD/$1|g" -e "s|@PORT@|$4|g" -e "s|@FCGI@|$(($4 + 1000))|g" stubs/nginx.conf > "$1.nginx/nginx.conf"
+	sed -e "s|@SITE@|$PWD/$1|g" -e "s|@PORT@|$4|g" -e "s|@FCGI@|$fcgi|g" stubs/nginx.conf > "$1.nginx/nginx.conf"
 	nginx -p "$PWD/$1.nginx" -c nginx.conf &
 	PIDS="$PIDS $!"
 	trap 'kill $PIDS 2>/dev/null' EXIT

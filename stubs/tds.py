@@ -75,12 +75,13 @@ def scoped(db, sql):
 
 def execute(db, sql, params):
     """Runs one statement; returns (description, rows), or (None, rows changed) for one without rows."""
-    m = re.match(r'(?is)if\s+not\s+exists\s*\(', sql.strip())
+    sql = sql.strip()
+    m = re.match(r'(?is)if\s+not\s+exists\s*\(', sql)
     if m:
-        end = closing(sql.strip(), m.end())
-        if execute(db, sql.strip()[m.end():end], params)[1]:
+        end = closing(sql, m.end())
+        if execute(db, sql[m.end():end], params)[1]:
             return None, 0
-        sql = sql.strip()[end + 1:]
+        sql = sql[end + 1:]
     cur = db.execute(scoped(db, rewrite(sql)), params)
     return (cur.description, cur.fetchall()) if cur.description else (None, max(cur.rowcount, 0))
 
