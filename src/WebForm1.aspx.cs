@@ -32,7 +32,7 @@ namespace umbracoStat
 			float[] values = new float[items.Length];
 			decimal[] relativeValues = new decimal[items.Length];
 			// Get legends and values from items
-			int smallest = 0;
+			decimal smallest = 0;
 			int pieNumber = -1;
 			for (int i=0;i<items.Length;i++)
 			{
@@ -42,13 +42,12 @@ namespace umbracoStat
 					legend[i] = item[0];
 					relativeValues[i] = decimal.Parse(item[1]);
 					values[i] = 0f;
-					// While smallest is 0 it means no value is set yet. For "A:5|B:3|C:8",
-					// pieNumber ends at 1. The value text also goes through int.Parse, so a value
-					// such as 2.5 passes decimal.Parse but throws here.
-					if (smallest==0 || int.Parse(item[1])<smallest)
+					// While pieNumber is -1 no value is set yet. For "A:5|B:3|C:8",
+					// pieNumber ends at 1.
+					if (pieNumber==-1 || relativeValues[i]<smallest)
 					{
 						pieNumber = i;
-						smallest = int.Parse(item[1]);
+						smallest = relativeValues[i];
 					}
 				}
 			} 
@@ -85,6 +84,7 @@ namespace umbracoStat
 			// The chart is drawn once onto the bitmap; the branch below only picks how that bitmap
 			// is encoded.
 			chart.Draw(g);
+			g.Dispose();
 			
 			//When displaying amount og graphs on a Umbraco page IE has a limitation in allowed PNG files, therefore we are using GIF for this
 			// http://support.microsoft.com/default.aspx?scid=kb;en-us;890391

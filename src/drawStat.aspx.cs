@@ -172,7 +172,7 @@ namespace umbracoStat {
 			while (dr.Read()) {
 
 				imageUrl += "item" + itemCounter.ToString() + ":" + dr[1].ToString() + "|";
-				lables += "<p><img src=\"../../images/nada.gif\" style=\"background-color: #" + getPieColor(itemCounter) + ";\" alt=\"\"/> " + dr[0].ToString() + " (" + dr[1].ToString() + ")</p>";
+				lables += "<p><img src=\"../../images/nada.gif\" style=\"background-color: #" + getPieColor(itemCounter) + ";\" alt=\"\"/> " + HttpUtility.HtmlEncode(dr[0].ToString()) + " (" + HttpUtility.HtmlEncode(dr[1].ToString()) + ")</p>";
 				itemCounter++;
 
 			}
@@ -183,7 +183,7 @@ namespace umbracoStat {
 
 			ph.Controls.Add(new LiteralControl(
 				lables +
-				"<img src=\"" + imageUrl + "\" alt=\"Pie chart for " + xmlHelper.GetNodeValue(item.SelectSingleNode("./header")) + "\" height=\"190\" width=\"310\"/></p>"));
+				"<img src=\"" + imageUrl + "\" alt=\"Pie chart for " + xmlHelper.GetNodeValue(item.SelectSingleNode("./header")) + "\" height=\"190\" width=\"310\"/></td></tr>"));
 
 			return ph;
 
@@ -194,7 +194,7 @@ namespace umbracoStat {
 			LiteralControl ltc = new LiteralControl();
 			ltc.Text = "<tr><th><a name=\"" + xmlHelper.GetNodeValue(item.SelectSingleNode("./header")).Replace(" ", "") + "\"></a>" + xmlHelper.GetNodeValue(item.SelectSingleNode("./header")) + ":</th><td>";
 
-			ltc.Text += SqlHelper.ExecuteScalar(GlobalSettings.DbDSN, CommandType.Text, this.getQuery(item)).ToString() + "</td></tr>";
+			ltc.Text += HttpUtility.HtmlEncode(SqlHelper.ExecuteScalar(GlobalSettings.DbDSN, CommandType.Text, this.getQuery(item)).ToString()) + "</td></tr>";
 
 			return ltc;
 
@@ -212,6 +212,12 @@ namespace umbracoStat {
 			dg.AlternatingItemStyle.CssClass = "statGridItemAlt";
 			dg.ItemStyle.CssClass = "statGridItem";
 			dg.HeaderStyle.CssClass = "statGridHeader";
+			dg.ItemDataBound += delegate(object sender, DataGridItemEventArgs e) {
+				if (e.Item.ItemType == ListItemType.Item || e.Item.ItemType == ListItemType.AlternatingItem)
+					foreach (TableCell cell in e.Item.Cells)
+						if (cell.Text != "&nbsp;")
+							cell.Text = HttpUtility.HtmlEncode(cell.Text);
+			};
 			dg.DataBind();
 			dr.Close();
 
@@ -230,7 +236,7 @@ namespace umbracoStat {
 
 			string imageUrl = "drawBar.aspx?items=";
 			while (dr.Read()) {
-				imageUrl += dr[0].ToString() + ":" + dr[1].ToString() + "|";
+				imageUrl += HttpUtility.UrlEncode(dr[0].ToString()) + ":" + HttpUtility.UrlEncode(dr[1].ToString()) + "|";
 			}
 			dr.Close();
 
@@ -280,9 +286,9 @@ namespace umbracoStat {
 			if (startDate.Value == "" && endDate.Value == "")
 				span = "Report Period: " + System.DateTime.Now.Subtract(new TimeSpan(this._datediff, 0, 0, 0)).ToShortDateString() + " to " +System.DateTime.Now.ToShortDateString();
 			else
-				span = "Report Period: " + System.DateTime.Parse(startDate.Value).ToShortDateString() + " to " + System.DateTime.Parse(endDate.Value).ToShortDateString();
+				span = "Report Period: " + (startDate.Value != "" ? System.DateTime.Parse(startDate.Value) : System.DateTime.Now.Subtract(new TimeSpan(this._datediff, 0, 0, 0))).ToShortDateString() + " to " + (endDate.Value != "" ? System.DateTime.Parse(endDate.Value) : System.DateTime.Now).ToShortDateString();
 
-			return summary.Replace("%STARTINGPOINTTITLE%", _startingPointTitle).Replace("%REPORTPERIOD%", span);
+			return summary.Replace("%STARTINGPOINTTITLE%", HttpUtility.HtmlEncode(_startingPointTitle)).Replace("%REPORTPERIOD%", span);
 		}
 
 		override protected void OnInit(EventArgs e) {

@@ -45,7 +45,7 @@ function openStat(id) {
 			
 			// Find all report xml files in the reports dir
 			DirectoryInfo di = new DirectoryInfo(rootDir);
-			FileInfo[] pluginFiles = di.GetFiles("*.xml*");
+			FileInfo[] pluginFiles = di.GetFiles("*.xml");
 
 			foreach(FileInfo fi in pluginFiles) {
 				if ((fi.Attributes & FileAttributes.Hidden) == 0) {

@@ -12,7 +12,7 @@ create table umbracoAppTree (treeSilent int, treeInitialize int, treeSortOrder i
 insert into umbracoNode values (1050, -1, 1, '-1,1050', 1, 'Home'), (1060, 1050, 2, '-1,1050,1060', 1, 'About'),
   (1070, 1050, 2, '-1,1050,1070', 2, 'News'), (1072, 1070, 3, '-1,1050,1070,1072', 1, 'Story A'),
   (1073, 1070, 3, '-1,1050,1070,1073', 2, 'Story B'), (1080, 1050, 2, '-1,1050,1080', 3, 'Contact'),
-  (1090, -1, 1, '-1,1090', 2, 'Shop'), (1091, 1090, 2, '-1,1090,1091', 1, 'Products');
+  (1090, -1, 1, '-1,1090', 2, 'Shop'), (1091, 1090, 2, '-1,1090,1091', 1, 'Tools & Toys');
 insert into cmsContent values (1050, 1031), (1060, 1045), (1070, 1045), (1072, 1046), (1073, 1046), (1080, 1045), (1090, 1031), (1091, 1045);
 
 -- Sessions 1 to 6 are human, 7 and 8 robots; the number is how many days ago each started.

@@ -108,7 +108,7 @@ class Tests {
 
 		// Most-popular-pages queries (human sessions only, between the dates, ranked by views).
 		Test("GetMostPopular ranks the site's top pages", () =>
-			Expect(Ranked(Helper.GetMostPopular(5, week, Now)) == "1:1050:9:Home|2:1072:7:Story A|3:1070:6:News|4:1091:5:Products|5:1060:4:About", Ranked(Helper.GetMostPopular(5, week, Now))));
+			Expect(Ranked(Helper.GetMostPopular(5, week, Now)) == "1:1050:9:Home|2:1072:7:Story A|3:1070:6:News|4:1091:5:Tools & Toys|5:1060:4:About", Ranked(Helper.GetMostPopular(5, week, Now))));
 		Test("GetMostPopular filters by dates, robots, document types and place", () => {
 			string all = Ranked(Helper.GetMostPopular(10, month, Now));
 			Expect(all.StartsWith("1:1073:17:Story B|2:1050:9:Home") && all.EndsWith("8:1080:1:Contact"), all);
@@ -135,7 +135,8 @@ class Tests {
 			Has(page, "Visits:</th><td>4</td>");
 			Has(page, "background-color: #A9BED9;\" alt=\"\"/> Firefox (2)</p><p><img src=\"../../images/nada.gif\" style=\"background-color: #A4B5AC;\" alt=\"\"/> Chrome (1)");
 			Has(page, "<img src=\"drawPie.aspx?items=item0:2|item1:1|item2:1|\"");
-			Has(page, "<img src=\"drawBar.aspx?items=Home:9|Story A:7|News:6|Products:5|About:4|\"");
+			Has(page, "<img src=\"drawBar.aspx?items=Home:9|Story+A:7|News:6|Tools+%26+Toys:5|About:4|\"");
+			Has(page, "<td>Tools &amp; Toys</td>");
 			Expect(Regex.Matches(page, "<tr class=\"statGridItem").Count == 8, "grid rows");
 			Expect(Regex.Matches(page, "<select").Count == 1, "one jump menu");
 			foreach (string header in new[] { "Visits", "Browsers", "Top pages", "Page views" })
@@ -178,6 +179,7 @@ class Tests {
 			Bitmap pie = Image("/umbraco/plugins/stat/drawPie.aspx?items=item0:5|item1:3|item2:8|", "image/png");
 			Expect(pie.Width == 310 && pie.Height == 190, "size");
 			Expect(Colours(pie) >= 3, "slices");
+			Image("/umbraco/plugins/stat/drawPie.aspx?items=item0:2.5|item1:3|", "image/png");
 			Expect(Differ(pie, Image("/umbraco/plugins/stat/drawPie.aspx?items=item0:8|item1:3|item2:5|", "image/png")) > 1000, "values");
 		});
 		Test("drawPie.aspx answers GIF to Internet Explorer", () => {
