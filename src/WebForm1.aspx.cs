@@ -29,7 +29,7 @@ namespace umbracoStat
 			// The arrays are sized to every piece, empty ones included; those keep a null legend
 			// and a zero value.
 			string[] legend = new string[items.Length];
-			float[] values = new float[items.Length];
+			float[] displacements = new float[items.Length];
 			decimal[] relativeValues = new decimal[items.Length];
 			// Get legends and values from items
 			decimal smallest = 0;
@@ -41,7 +41,7 @@ namespace umbracoStat
 					string[] item = items[i].Split(":".ToCharArray());
 					legend[i] = item[0];
 					relativeValues[i] = decimal.Parse(item[1]);
-					values[i] = 0f;
+					displacements[i] = 0f;
 					// While pieNumber is -1 no value is set yet. For "A:5|B:3|C:8",
 					// pieNumber ends at 1.
 					if (pieNumber==-1 || relativeValues[i]<smallest)
@@ -53,7 +53,7 @@ namespace umbracoStat
 			} 
 			// We slide the smallest one to make it more readable!
 			if (pieNumber!=-1)
-				values[pieNumber] = 0.25f; 
+				displacements[pieNumber] = 0.25f; 
 			float thickness = 0.15f;
 
 			// List of colors
@@ -76,7 +76,7 @@ namespace umbracoStat
 			chart.EdgeLineWidth = 1F;
 			chart.ShadowStyle = ShadowStyle.FadedShadow;
 			//DISPLACEMENT
-			chart.SliceRelativeDisplacements = values;
+			chart.SliceRelativeDisplacements = displacements;
 			//COLORS
 			chart.Colors = colors;
 			chart.Font = new Font("arial", 10, GraphicsUnit.Pixel);
